@@ -145,6 +145,43 @@ namespace MyHidUsb
             mutex.ReleaseMutex();
         }
 
+        /// <summary>
+        /// The first queued packet with the given command that arrived at or after timestart is
+        /// copied to pac and removed the way delete_usb_pact removes one. If none is queued, the
+        /// result is false.
+        /// </summary>
+        private unsafe bool pop_usb_pac(USBPac* pac, byte command, int timestart)
+        {
+            mutex.WaitOne();
+            bool bFound = false;
+            for (int i = 0; i < buf_num; i++)
+            {
+                if (usb_read_buf[i].pac->pac.command == command && usb_read_buf[i].time >= timestart)
+                {
+                    *pac = *usb_read_buf[i].pac;
+                    Marshal.FreeHGlobal((IntPtr)usb_read_buf[i].pac);
+                    for (; i < buf_num - 1; i++)
+                    {
+                        usb_read_buf[i] = usb_read_buf[i + 1];
+                    }
+                    buf_num--;
+                    usb_read_buf[buf_num].pac = null;
+                    bFound = true;
+                    break;
+                }
+            }
+            mutex.ReleaseMutex();
+            return bFound;
+        }
+
+        private unsafe bool pop_usb_pac(ref USBPac pac, byte command, int timestart)
+        {
+            fixed (USBPac* p = &pac)
+            {
+                return pop_usb_pac(p, command, timestart);
+            }
+        }
+
         // check inusb state
         private ThreadStart usbStateRef;
         private Thread usbStateThread;
@@ -374,12 +411,12 @@ namespace MyHidUsb
 
         public UInt16 getUSBVid()
         {
-            return usb.getUSbPid();
+            return usb.getUSbVid();
         }
 
         public UInt16 getUSBPid()
         {
-            return usb.getUSbVid();
+            return usb.getUSbPid();
         }
 
         public bool isExist()
