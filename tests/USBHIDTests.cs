@@ -174,8 +174,9 @@ public unsafe class USBHIDTests
         (&bad.pac.buf.FixedElementField)[1] ^= 0x10;
         Assert.False(Transef.usb_decodeUsbPac(ref bad));
         bad = pac;
-        bad.mark ^= 0xFF;
-        bad.checksum -= 0xFF;
+        // The checksum is kept in step, so only the mark is wrong.
+        bad.checksum -= bad.mark;
+        bad.mark = 0;
         Assert.False(Transef.usb_decodeUsbPac(&bad));
     }
 
