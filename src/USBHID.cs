@@ -606,6 +606,11 @@ namespace MyHidUsb
                                     break;
                                 }
                             }
+                            else
+                            {
+                                bResult = false;
+                                break;
+                            }
                         }
                         else
                         {
@@ -1030,7 +1035,7 @@ namespace MyHidUsb
         /// <summary>
         /// The 52-byte parameter block is: x in the low 16 bits and y in the high 16 bits of the
         /// first word, then the length byte at offset 4, then text bytes from offset 5. Each char
-        /// is cut to its low byte, and at most 47 characters fit.
+        /// is cut to its low byte, and at most 47 characters fit, so longer text is cut to 47.
         /// </summary>
         public unsafe bool lcdDrawText(UInt16 x, UInt16 y, string text)
         {
@@ -1041,8 +1046,8 @@ namespace MyHidUsb
             byte* para = (byte*)(void*)ptr;
             byte* cnt_p = (byte*)((IntPtr)para + 4);
             *(Int32*)para_p = (x | (y << 16));
-            *cnt_p = (byte)text.Length;
-            for (int mywatch = 0; mywatch < text.Length; mywatch++)
+            *cnt_p = (byte)Math.Min(text.Length, 47);
+            for (int mywatch = 0; mywatch < *cnt_p; mywatch++)
             {
                 *(para + (mywatch + 5)) = (byte)(text.ElementAt(mywatch));
             }
@@ -1119,13 +1124,17 @@ namespace MyHidUsb
                     }
                 }
 
-                str1 = Encoding.UTF8.GetString(dat, (Int32)offs[0]) + " ";
-                // The "+ 1" in each length skips the previous NUL. The pointer moves by the
-                // earlier string's length plus its added space, which lands just after that NUL.
-                str2 = Encoding.UTF8.GetString(dat + str1.Length, offs[1] - offs[0] - 1) + " ";
-                str3 = Encoding.UTF8.GetString(dat + str1.Length + str2.Length, offs[2] - offs[1] - 1);
-                copyright = str1 + str2 + str3;
-                bResult = true;
+                // Without three NULs, such as in blank flash, there is no text and the result is false.
+                if (offs[2] != 0)
+                {
+                    str1 = Encoding.UTF8.GetString(dat, (Int32)offs[0]) + " ";
+                    // The "+ 1" in each length and pointer skips the previous NUL, so each later
+                    // string starts just after that NUL.
+                    str2 = Encoding.UTF8.GetString(dat + offs[0] + 1, offs[1] - offs[0] - 1) + " ";
+                    str3 = Encoding.UTF8.GetString(dat + offs[1] + 1, offs[2] - offs[1] - 1);
+                    copyright = str1 + str2 + str3;
+                    bResult = true;
+                }
             }
             Marshal.FreeHGlobal(ptr);
             return bResult;

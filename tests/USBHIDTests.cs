@@ -125,6 +125,9 @@ public unsafe class USBHIDTests
             Assert.Equal(data.Take(30), got.Take(30));
             *(UInt16*)(para + 4) = 100;
             Assert.True(h.runRM((byte)HidCmd.CMD_ISP_READ_MORE, g, 100, para, 6, 1000));
+            // The device sends 40 bytes of the 100 asked for.
+            *(UInt16*)(para + 4) = 40;
+            Assert.False(h.runRM((byte)HidCmd.CMD_ISP_READ_MORE, g, 100, para, 6, 300));
         }
         Assert.Equal(data, got);
     }
@@ -388,10 +391,10 @@ public unsafe class USBHIDTests
     public void ReadsTheCoreCopyright()
     {
         var h = Connect();
-        Fill(h, Core, Encoding.UTF8.GetBytes("Core v1.2\0(c) 2026 Me\0all rights\0"));
+        Fill(h, Core, Encoding.UTF8.GetBytes("Core v1.2\0© 2026 Me\0all rights\0"));
         string copyright = null;
         Assert.True(h.apGetCoreCopyright(ref copyright));
-        Assert.Equal("Core v1.2 (c) 2026 Me all rights", copyright);
+        Assert.Equal("Core v1.2 © 2026 Me all rights", copyright);
     }
 
     [Fact]
@@ -408,9 +411,10 @@ public unsafe class USBHIDTests
             Assert.True(h.lcdShowLine("four"));
             Assert.True(h.lcdClear());
             Assert.True(h.lcdShowLine("five"));
+            Assert.True(h.lcdShowLine(new string('x', 60)));
         });
         Assert.Equal("LCD (20, 30): hello\nLCD (1, 0): one\nLCD (1, 8): two\nLCD (1, 0): three\n" +
-                     "LCD (1, 8): four\nLCD clear\nLCD (1, 0): five\n", screen);
+                     "LCD (1, 8): four\nLCD clear\nLCD (1, 0): five\nLCD (1, 8): " + new string('x', 47) + "\n", screen);
     }
 
     [Fact]
