@@ -1191,7 +1191,7 @@ namespace MyHidUsb
         /// </summary>
         public bool apEraseByUseArea(UInt32 useArea)
         {
-            UInt32 i = 0,pagei;
+            UInt32 pagei;
             UInt32 sumOps = 0;
             UInt32 addr;
 
@@ -1295,7 +1295,6 @@ namespace MyHidUsb
         public unsafe bool apInstallApp(string appPath)
         {
             UInt32 i = 0, coreWrite;             // self pagesize define
-            UInt32 writeAddr;
             bool bResult = true;
             byte[] buff=new byte[1024];
 
@@ -1365,7 +1364,6 @@ namespace MyHidUsb
         public unsafe bool apInstall(UInt32 startaddr, void* dat, UInt32 size)
         {
             UInt32 i = 0, coreWrite;             // self pagesize define
-            UInt32 writeAddr;
             bool bResult = true;
             byte[] buff = new byte[1024];
 
@@ -1424,7 +1422,6 @@ namespace MyHidUsb
         public unsafe bool apInstallPic(void* dat, UInt32 size)
         {
             UInt32 i = 0, coreWrite;             // self pagesize define
-            UInt32 writeAddr;
             bool bResult = true;
             byte[] buff = new byte[1024];
 
@@ -1444,10 +1441,8 @@ namespace MyHidUsb
             }
 
             UInt32 offset = 0;
-            UInt32 appAddrOffset;
 
             UInt32 j;
-            appAddrOffset = 0;
             if (this.ispUnLock())
             {
                 while (i < fs_len)
