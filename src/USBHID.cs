@@ -658,7 +658,7 @@ namespace MyHidUsb
                         // A timeout of 0 is passed straight to ReadPac here. In auto-read mode,
                         // ReadAsyn turns 0 into 1000 ms.
                         if ((this.ReadPac(&pac, timeout) == sizeof(USBPac)) && 
-                            Transef.usb_decodeUsbPac((&pac)) && 
+                            Transef.usb_decodeUsbPac(&pac) && 
                             (pac.pac.command == command))
                         {
                             Mem.memcpy(prev, &pac.pac.buf.FixedElementField, readSize);
@@ -766,10 +766,9 @@ namespace MyHidUsb
 
         public unsafe bool ispErasePage(UInt32 addr)
         {
-            UInt32 Addr = addr;
             // Erase is sent without waiting for a confirm reply. Success only means the packet
             // went out.
-            return this.run((byte)HidCmd.CMD_ISP_ERASE, &Addr, 4, timeout: 1000, bNeedAck: false);
+            return this.run((byte)HidCmd.CMD_ISP_ERASE, &addr, 4, timeout: 1000, bNeedAck: false);
         }
 
         /// <summary>
@@ -941,7 +940,7 @@ namespace MyHidUsb
             buf[5] = (byte)((size & 0xff00) >> 8);
             IntPtr ptr = Marshal.AllocHGlobal(buf.Length);
             Marshal.Copy(buf, 0, ptr, buf.Length);
-            bool bResult = this.runRM((byte)HidCmd.CMD_ISP_READ_MORE, data, (UInt32)size, (void*)ptr, 6, 1000);
+            bool bResult = this.runRM((byte)HidCmd.CMD_ISP_READ_MORE, data, size, (void*)ptr, 6, 1000);
             Marshal.FreeHGlobal(ptr);
             return bResult;
         }
@@ -959,7 +958,7 @@ namespace MyHidUsb
             Marshal.Copy(buf, 0, SETPTR, buf.Length);
 
             IntPtr ret = Marshal.AllocHGlobal((int)size);
-            bool bResult = this.runRM((byte)HidCmd.CMD_ISP_READ_MORE, (void*)ret, (UInt32)size, (void*)SETPTR, 6, 1000);
+            bool bResult = this.runRM((byte)HidCmd.CMD_ISP_READ_MORE, (void*)ret, size, (void*)SETPTR, 6, 1000);
             Marshal.Copy(ret, data, 0, (int)size);
             Marshal.FreeHGlobal(ret);
             Marshal.FreeHGlobal(SETPTR);
@@ -1044,7 +1043,7 @@ namespace MyHidUsb
 
             UInt32* para_p = (UInt32*)(void*)ptr;
             byte* para = (byte*)(void*)ptr;
-            byte* cnt_p = (byte*)((IntPtr)para + 4);
+            byte* cnt_p = para + 4;
             *(Int32*)para_p = (x | (y << 16));
             *cnt_p = (byte)Math.Min(text.Length, 47);
             for (int mywatch = 0; mywatch < *cnt_p; mywatch++)
@@ -1127,7 +1126,7 @@ namespace MyHidUsb
                 // Without three NULs, such as in blank flash, there is no text and the result is false.
                 if (offs[2] != 0)
                 {
-                    str1 = Encoding.UTF8.GetString(dat, (Int32)offs[0]) + " ";
+                    str1 = Encoding.UTF8.GetString(dat, offs[0]) + " ";
                     // The "+ 1" in each length and pointer skips the previous NUL, so each later
                     // string starts just after that NUL.
                     str2 = Encoding.UTF8.GetString(dat + offs[0] + 1, offs[1] - offs[0] - 1) + " ";
@@ -1180,7 +1179,7 @@ namespace MyHidUsb
                 this.ispLock();
             }
             if(m_Context!=null)
-                m_Context.Post(spCbk, (int)100);
+                m_Context.Post(spCbk, 100);
             return bResult;
         }
 
@@ -1226,7 +1225,7 @@ namespace MyHidUsb
                 this.ispLock();
             }
             if(m_Context!=null)
-                m_Context.Post(spCbk, (int)100);
+                m_Context.Post(spCbk, 100);
             return bResult;
         }
 
@@ -1264,7 +1263,7 @@ namespace MyHidUsb
                 this.ispLock();
             }
             if(m_Context!=null)
-                m_Context.Post(spCbk, (int)100);
+                m_Context.Post(spCbk, 100);
             return bResult;
         }
 
@@ -1279,11 +1278,11 @@ namespace MyHidUsb
                 if (!this.ispErasePage(addr))
                     bResult = false;
                 if(m_Context!=null)
-                    m_Context.Post(spCbk, (int)(100));
+                    m_Context.Post(spCbk, 100);
             }
             this.ispLock();
             if(m_Context!=null)
-                m_Context.Post(spCbk, (int)100);
+                m_Context.Post(spCbk, 100);
 
             return bResult;
         }
@@ -1305,7 +1304,7 @@ namespace MyHidUsb
                 FileStream fs = File.Open(appPath, FileMode.Open,FileAccess.Read,FileShare.ReadWrite);
                 int totalSize = (int)fs.Length;
                 byte[] appBuf = new byte[totalSize];
-                fs.Read(appBuf, 0, (int)totalSize);
+                fs.Read(appBuf, 0, totalSize);
                 fs.Close();
 
                 // change the app code
@@ -1346,7 +1345,7 @@ namespace MyHidUsb
                             m_Context.Post(spCbk, (int)(i * 100 / totalSize));
                     }
                     if(m_Context!=null)
-                        m_Context.Post(spCbk, (int)(100));
+                        m_Context.Post(spCbk, 100);
                 }
                 this.ispLock();
             }
@@ -1382,8 +1381,6 @@ namespace MyHidUsb
                 fs_dat[mywatch] = *(pdat + mywatch);
             }
 
-            UInt32 offset = 0;
-
             UInt32 j;
             if (this.ispUnLock())
             {
@@ -1392,12 +1389,12 @@ namespace MyHidUsb
                     coreWrite = 1024;
                     if (i + coreWrite > fs_len)
                     {
-                        coreWrite = (UInt32)(fs_len - i);
+                        coreWrite = fs_len - i;
                     }
 
                     for (j = 0; j < coreWrite; j++)
                     {
-                        buff[j] = fs_dat[offset + i + j];
+                        buff[j] = fs_dat[i + j];
                     }
                     if (!this.ispWriteHuge(startaddr + i, buff, coreWrite))
                     {
@@ -1409,7 +1406,7 @@ namespace MyHidUsb
                         m_Context.Post(spCbk, (int)(i * 100 / fs_len));
                 }
                 if (m_Context != null)
-                    m_Context.Post(spCbk, (int)(100));
+                    m_Context.Post(spCbk, 100);
             }
             this.ispLock();
             return bResult;
@@ -1440,8 +1437,6 @@ namespace MyHidUsb
                 fs_dat[mywatch] = *(pdat + mywatch);
             }
 
-            UInt32 offset = 0;
-
             UInt32 j;
             if (this.ispUnLock())
             {
@@ -1450,12 +1445,12 @@ namespace MyHidUsb
                     coreWrite = 1024;
                     if (i + coreWrite > fs_len)
                     {
-                        coreWrite = (UInt32)(fs_len - i);
+                        coreWrite = fs_len - i;
                     }
 
                     for (j = 0; j < coreWrite; j++)
                     {
-                        buff[j] = fs_dat[offset + i + j];
+                        buff[j] = fs_dat[i + j];
                     }
                     if (!this.ispWriteHuge(this.pic_base_addr + i, buff, coreWrite))
                     {
@@ -1467,7 +1462,7 @@ namespace MyHidUsb
                         m_Context.Post(spCbk, (int)(i * 100 / fs_len));
                 }
                 if (m_Context != null)
-                    m_Context.Post(spCbk, (int)(100));
+                    m_Context.Post(spCbk, 100);
             }
             this.ispLock();
             return bResult;
@@ -1491,7 +1486,7 @@ namespace MyHidUsb
                 FileStream fs = File.Open(appPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 int totalSize = (int)fs.Length;
                 byte[] appBuf = new byte[totalSize];
-                fs.Read(appBuf, 0, (int)totalSize);
+                fs.Read(appBuf, 0, totalSize);
                 fs.Close();
 
                 // change the app code
@@ -1546,7 +1541,7 @@ namespace MyHidUsb
                 bResult = false;
             }
             if (m_Context != null)
-                m_Context.Post(spCbk, (int)(100));
+                m_Context.Post(spCbk, 100);
             return bResult;
         }
 
@@ -1575,14 +1570,12 @@ namespace MyHidUsb
                 fs_dat[mywatch] = *(pdat + mywatch);
             }
 
-            UInt32 offset = 0;
-
             while (i < fs_len)
             {
                 coreRead = 1024;
                 if (i + coreRead > fs_len)
                 {
-                    coreRead = (UInt32)(fs_len - i);
+                    coreRead = fs_len - i;
                 }
 
                 if (!this.ispReadHuge(startaddr + i, buff, coreRead))
@@ -1595,7 +1588,7 @@ namespace MyHidUsb
                     bool bVerify = true;
                     for (UInt32 mywatch = 0; mywatch < coreRead; mywatch++)
                     {
-                        if (buff[mywatch] != fs_dat[offset + i + mywatch])
+                        if (buff[mywatch] != fs_dat[i + mywatch])
                         {
                             bVerify = false;
                             break;
@@ -1612,7 +1605,7 @@ namespace MyHidUsb
                     m_Context.Post(spCbk, (int)(i * 100 / fs_len));
             }
             if (m_Context != null)
-                m_Context.Post(spCbk, (int)(100));
+                m_Context.Post(spCbk, 100);
             return bResult;
         }
 
@@ -1640,15 +1633,12 @@ namespace MyHidUsb
                 fs_dat[mywatch] = *(pdat + mywatch);
             }
 
-            UInt32 offset = 0, appAddrOffset;
-
-            appAddrOffset = 0;
             while (i < fs_len)
             {
                 coreRead = 1024;
                 if (i + coreRead > fs_len)
                 {
-                    coreRead = (UInt32)(fs_len - i);
+                    coreRead = fs_len - i;
                 }
 
                 if (!this.ispReadHuge(this.pic_base_addr + i, buff, coreRead))
@@ -1661,7 +1651,7 @@ namespace MyHidUsb
                     bool bVerify = true;
                     for (UInt32 mywatch = 0; mywatch < coreRead; mywatch++)
                     {
-                        if (buff[mywatch] != fs_dat[offset + appAddrOffset + i + mywatch])
+                        if (buff[mywatch] != fs_dat[i + mywatch])
                         {
                             bVerify = false;
                             break;
@@ -1678,7 +1668,7 @@ namespace MyHidUsb
                     m_Context.Post(spCbk, (int)(i * 100 / fs_len));
             }
             if (m_Context != null)
-                m_Context.Post(spCbk, (int)(100));
+                m_Context.Post(spCbk, 100);
             return bResult;
         }
 
