@@ -394,10 +394,10 @@ namespace MyHidUsb
         unsafe void CreateRandomData(void* pdata, UInt32 size)
         {
             byte* pd = (byte*)pdata;
-            Random ram = new Random(Environment.TickCount);
+            Random random = new Random(Environment.TickCount);
             for(UInt32 i=0;i<size;i++)
             {
-                *(pd+i) = (byte)(ram.Next(0, 0xffff) % 0x100);
+                *(pd+i) = (byte)(random.Next(0, 0xffff) % 0x100);
             }
         }
 
@@ -777,7 +777,7 @@ namespace MyHidUsb
         /// </summary>
         public unsafe bool ispWrite(UInt32 addr, void* data, byte size)
         {
-            byte mywatch;
+            byte k;
             byte* pd = (byte*)data;
             byte[] buf = new byte[64];
             buf[0] = (byte)(addr & 0xff);
@@ -786,9 +786,9 @@ namespace MyHidUsb
             buf[3] = (byte)((addr & 0xff000000) >> 0x18);
             buf[4] = size;
 
-            for (mywatch = 0; mywatch < size; mywatch++)
+            for (k = 0; k < size; k++)
             {
-                buf[5 + mywatch] = *(pd + mywatch);
+                buf[5 + k] = *(pd + k);
             }
             IntPtr ptr = Marshal.AllocHGlobal(buf.Length);
             Marshal.Copy(buf, 0, ptr, buf.Length);
@@ -801,7 +801,7 @@ namespace MyHidUsb
 
         public unsafe bool ispWrite(UInt32 addr, byte[] data, byte size)
         {
-            byte mywatch;
+            byte k;
             byte[] buf = new byte[64];
             buf[0] = (byte)(addr & 0xff);
             buf[1] = (byte)((addr & 0xff00) >> 0x08);
@@ -810,9 +810,9 @@ namespace MyHidUsb
             buf[4] = size;
             
 
-            for (mywatch = 0; mywatch < size; mywatch++)
+            for (k = 0; k < size; k++)
             {
-                buf[5 + mywatch] = data[mywatch];
+                buf[5 + k] = data[k];
             }
             IntPtr ptr = Marshal.AllocHGlobal(buf.Length);
             Marshal.Copy(buf, 0, ptr, buf.Length);
@@ -1046,9 +1046,9 @@ namespace MyHidUsb
             byte* cnt_p = para + 4;
             *(Int32*)para_p = (x | (y << 16));
             *cnt_p = (byte)Math.Min(text.Length, 47);
-            for (int mywatch = 0; mywatch < *cnt_p; mywatch++)
+            for (int k = 0; k < *cnt_p; k++)
             {
-                *(para + (mywatch + 5)) = (byte)(text.ElementAt(mywatch));
+                *(para + (k + 5)) = (byte)(text.ElementAt(k));
             }
             bool Result =this.run((byte)HidCmd.CMD_LCD_TXT, para, 52, timeout: 1000);
             Marshal.FreeHGlobal(ptr);
@@ -1308,12 +1308,12 @@ namespace MyHidUsb
                 fs.Close();
 
                 // change the app code
-                for (UInt32 mywatch = 0; mywatch < totalSize; mywatch++)
+                for (UInt32 k = 0; k < totalSize; k++)
                 {
                     // Each byte of the file is mapped through the Transef.appCode table before
                     // anything else. The flash holds the mapped bytes, so the verify path must
                     // apply the same mapping before it compares.
-                    appBuf[mywatch] = Transef.appCode[appBuf[mywatch]];
+                    appBuf[k] = Transef.appCode[appBuf[k]];
                 }
 
                 // The file starts with a header the size of APPVerify. That header is never
@@ -1331,9 +1331,9 @@ namespace MyHidUsb
                             coreWrite = (UInt32)(totalSize - i);
                         }
 
-                        for (UInt32 mywatch = 0; mywatch < coreWrite; mywatch++)
+                        for (UInt32 k = 0; k < coreWrite; k++)
                         {
-                            buff[mywatch] = appBuf[offset + i + mywatch];
+                            buff[k] = appBuf[offset + i + k];
                         }
                         if (!this.ispWriteHuge(this.appStartAddr + i, buff, coreWrite))
                         {
@@ -1376,9 +1376,9 @@ namespace MyHidUsb
             fs_len = size;
 
             fs_dat = new byte[fs_len];
-            for (UInt32 mywatch = 0; mywatch < fs_len; mywatch++)
+            for (UInt32 k = 0; k < fs_len; k++)
             {
-                fs_dat[mywatch] = *(pdat + mywatch);
+                fs_dat[k] = *(pdat + k);
             }
 
             UInt32 j;
@@ -1432,9 +1432,9 @@ namespace MyHidUsb
             fs_len = size;
 
             fs_dat = new byte[fs_len];
-            for (UInt32 mywatch = 0; mywatch < fs_len; mywatch++)
+            for (UInt32 k = 0; k < fs_len; k++)
             {
-                fs_dat[mywatch] = *(pdat + mywatch);
+                fs_dat[k] = *(pdat + k);
             }
 
             UInt32 j;
@@ -1490,11 +1490,11 @@ namespace MyHidUsb
                 fs.Close();
 
                 // change the app code
-                for (UInt32 mywatch = 0; mywatch < totalSize; mywatch++)
+                for (UInt32 k = 0; k < totalSize; k++)
                 {
                     // This applies the same per-byte mapping as apInstallApp. Without it, the
                     // bytes read back would never match the file.
-                    appBuf[mywatch] = Transef.appCode[appBuf[mywatch]];
+                    appBuf[k] = Transef.appCode[appBuf[k]];
                 }
 
                 // The APPVerify header is skipped here too, so file offset "offset + i" lines up
@@ -1517,9 +1517,9 @@ namespace MyHidUsb
                     else
                     {
                         bool bVerify = true;
-                        for (UInt32 mywatch = 0; mywatch < coreRead; mywatch++)
+                        for (UInt32 k = 0; k < coreRead; k++)
                         {
-                            if (buff[mywatch] != appBuf[offset + i + mywatch])
+                            if (buff[k] != appBuf[offset + i + k])
                             {
                                 bVerify = false;
                                 break;
@@ -1565,9 +1565,9 @@ namespace MyHidUsb
             fs_len = size;
 
             fs_dat = new byte[fs_len];
-            for (UInt32 mywatch = 0; mywatch < fs_len; mywatch++)
+            for (UInt32 k = 0; k < fs_len; k++)
             {
-                fs_dat[mywatch] = *(pdat + mywatch);
+                fs_dat[k] = *(pdat + k);
             }
 
             while (i < fs_len)
@@ -1586,9 +1586,9 @@ namespace MyHidUsb
                 else
                 {
                     bool bVerify = true;
-                    for (UInt32 mywatch = 0; mywatch < coreRead; mywatch++)
+                    for (UInt32 k = 0; k < coreRead; k++)
                     {
-                        if (buff[mywatch] != fs_dat[i + mywatch])
+                        if (buff[k] != fs_dat[i + k])
                         {
                             bVerify = false;
                             break;
@@ -1628,9 +1628,9 @@ namespace MyHidUsb
             fs_len = size;
 
             fs_dat = new byte[fs_len];
-            for (UInt32 mywatch = 0; mywatch < fs_len; mywatch++)
+            for (UInt32 k = 0; k < fs_len; k++)
             {
-                fs_dat[mywatch] = *(pdat + mywatch);
+                fs_dat[k] = *(pdat + k);
             }
 
             while (i < fs_len)
@@ -1649,9 +1649,9 @@ namespace MyHidUsb
                 else
                 {
                     bool bVerify = true;
-                    for (UInt32 mywatch = 0; mywatch < coreRead; mywatch++)
+                    for (UInt32 k = 0; k < coreRead; k++)
                     {
-                        if (buff[mywatch] != fs_dat[i + mywatch])
+                        if (buff[k] != fs_dat[i + k])
                         {
                             bVerify = false;
                             break;
@@ -1680,17 +1680,17 @@ namespace MyHidUsb
         {
             bool bResult = false;
 
-            UInt32 str = 0xfffffffe;
+            UInt32 mark = 0xfffffffe;
 
             // mark as verfiy passthrough
             UInt32 rev = 0;
             if (this.ispUnLock())
             {
-                if(this.ispWrite(appStartAddr+0xc00,&str,4))
+                if(this.ispWrite(appStartAddr+0xc00,&mark,4))
                 {
                     if (this.ispRead(appStartAddr + 0xc00, &rev, 4))
                     {
-                        if (rev == str)
+                        if (rev == mark)
                         {
                             bResult = true;
                         }
