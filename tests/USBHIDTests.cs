@@ -12,7 +12,7 @@ using Xunit;
 
 public unsafe class USBHIDTests
 {
-    const UInt32 App = 0x08010000, Core = 0x08008000, Pic = 0x08100000, Page = 2048;
+    const UInt32 App = 0x08010000, Core = 0x08008000, Pic = 0x08100000, Page = USBHidCore.PAGE_SIZE;
 
     class Inline : SynchronizationContext
     {
@@ -107,8 +107,8 @@ public unsafe class USBHIDTests
         var h = Connect();
         USBPac pac;
         Transef.usb_encodeUsbPac(&pac, (byte)HidCmd.CMD_INFU_STATE, null, 0, true);
-        Assert.Equal(64, h.SendPac(&pac));
-        Assert.Equal(64, h.ReadPac(ref pac, 1000));
+        Assert.Equal(sizeof(USBPac), h.SendPac(&pac));
+        Assert.Equal(sizeof(USBPac), h.ReadPac(ref pac, 1000));
         Assert.True(Transef.usb_decodeUsbPac(ref pac));
         Assert.Equal((byte)HidCmd.HID_CMD_CONFIRM_Y, pac.pac.command);
 
@@ -141,9 +141,9 @@ public unsafe class USBHIDTests
         *(UInt16*)(para + 4) = 100;
         USBPac pac;
         Transef.usb_encodeUsbPac(&pac, (byte)HidCmd.CMD_ISP_READ_MORE, para, 6, true);
-        Assert.Equal(64, h.SendPac(&pac));
+        Assert.Equal(sizeof(USBPac), h.SendPac(&pac));
         var lengths = new List<int>();
-        while (h.ReadPac(&pac, 200) == 64) lengths.Add(pac.pac.length);
+        while (h.ReadPac(&pac, 200) == sizeof(USBPac)) lengths.Add(pac.pac.length);
         Assert.Equal(new[] { 40, 40, 20 }, lengths);
 
         byte[] got = new byte[100];
@@ -203,10 +203,10 @@ public unsafe class USBHIDTests
         // A reply queued before timestart is not taken; with timestart 0 it is.
         USBPac pac;
         Transef.usb_encodeUsbPac(&pac, (byte)HidCmd.CMD_INFU_STATE, null, 0, true);
-        Assert.Equal(64, h.SendPac(&pac));
+        Assert.Equal(sizeof(USBPac), h.SendPac(&pac));
         Thread.Sleep(100);
         Assert.Equal(0, h.ReadYesNoAsyn(&pac, 100, Environment.TickCount + 1000));
-        Assert.Equal(64, h.ReadAsyn(ref pac, (byte)HidCmd.HID_CMD_CONFIRM_Y, 100));
+        Assert.Equal(sizeof(USBPac), h.ReadAsyn(ref pac, (byte)HidCmd.HID_CMD_CONFIRM_Y, 100));
 
         h.Init(USBHidCore.VID, 0x1234);
         Until(() => !h.bOpened);
