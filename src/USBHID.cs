@@ -918,7 +918,7 @@ namespace MyHidUsb
 
             IntPtr RETPTR = Marshal.AllocHGlobal(size);
             bool Result = this.runR((byte)HidCmd.CMD_ISP_READ, (void*)RETPTR, size, (void*)SETPTR, 5, timeout: 0);
-            Marshal.Copy(RETPTR, data, 0, (int)size);
+            Marshal.Copy(RETPTR, data, 0, size);
             Marshal.FreeHGlobal(RETPTR);
             Marshal.FreeHGlobal(SETPTR);
             
@@ -957,9 +957,9 @@ namespace MyHidUsb
             IntPtr SETPTR = Marshal.AllocHGlobal(buf.Length);
             Marshal.Copy(buf, 0, SETPTR, buf.Length);
 
-            IntPtr ret = Marshal.AllocHGlobal((int)size);
+            IntPtr ret = Marshal.AllocHGlobal(size);
             bool bResult = this.runRM((byte)HidCmd.CMD_ISP_READ_MORE, (void*)ret, size, (void*)SETPTR, 6, 1000);
-            Marshal.Copy(ret, data, 0, (int)size);
+            Marshal.Copy(ret, data, 0, size);
             Marshal.FreeHGlobal(ret);
             Marshal.FreeHGlobal(SETPTR);
             return bResult;
@@ -1048,7 +1048,7 @@ namespace MyHidUsb
             *cnt_p = (byte)Math.Min(text.Length, 47);
             for (int k = 0; k < *cnt_p; k++)
             {
-                *(para + (k + 5)) = (byte)(text.ElementAt(k));
+                *(para + (k + 5)) = (byte)text.ElementAt(k);
             }
             bool Result =this.run((byte)HidCmd.CMD_LCD_TXT, para, 52, timeout: 1000);
             Marshal.FreeHGlobal(ptr);
